@@ -30,8 +30,8 @@ namespace QLabLauncher
 
         private string configFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "VMsConfig.txt");
         private Dictionary<string, VMSettings> vmConfigs = new Dictionary<string, VMSettings>();
-        private string qemuPath = @"C:\Program Files\qemu\qemu-system-x86_64.exe";
-        private string qemuDownloadURL = "https://qemu.weilnetz.de/w64/qemu-w64-setup-20250210.exe";
+        private string qemuPath = Environment.GetEnvironmentVariable("QEMU_PATH") ?? @"C:\Program Files\qemu\qemu-system-x86_64.exe";
+        private string qemuDownloadURL = Environment.GetEnvironmentVariable("QEMU_DOWNLOAD_URL") ?? "https://qemu.weilnetz.de/w64/qemu-w64-setup-20250210.exe";
 
         public MainForm()
         {
