@@ -111,14 +111,15 @@ namespace QLabLauncher.Tests
             Get<TextBox>(form, "txtCPU").Text = "x";
             Get<TextBox>(form, "txtDisk").Text = "8";
             Click(form, "BtnAddVM_Click", Answer("Test VM", "OK"));
-            Assert.Equal(new[] { "Test VM|" + iso + "|512|2|8" }, File.ReadAllLines(configFile));
+            string[] saved = { "Test VM|" + iso + "|512|2|8" };
+            Assert.Equal(saved, File.ReadAllLines(configFile));
             Assert.Equal(new[] { "Test VM" }, Listed(form));
             Assert.Equal(new[] { "Test VM" }, Listed(new MainForm()));
 
             Click(form, "BtnAddVM_Click", Answer("", "OK"), Message("VM Name required!"));
             Get<TextBox>(form, "txtISO").Text = iso + ".missing";
             Click(form, "BtnAddVM_Click", Message("Select a valid ISO!"));
-            Assert.Equal(new[] { "Test VM|" + iso + "|512|2|8" }, File.ReadAllLines(configFile));
+            Assert.Equal(saved, File.ReadAllLines(configFile));
         }
 
         // Waits for the qemu-system-x86_64 process that runs this disk, checks its arguments and ends it.
@@ -146,9 +147,10 @@ namespace QLabLauncher.Tests
         {
             string qemuDir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
             string iso = NewISO();
-            string diskFile = Path.Combine(baseDir, "Launch VM", "disk.qcow2");
+            string vmDir = Path.Combine(baseDir, "Launch VM");
+            string diskFile = Path.Combine(vmDir, "disk.qcow2");
             string arguments = "-m 64 -smp 1 -cdrom " + iso + " -hda " + diskFile + " -boot d";
-            if (Directory.Exists(Path.GetDirectoryName(diskFile))) Directory.Delete(Path.GetDirectoryName(diskFile), true);
+            if (Directory.Exists(vmDir)) Directory.Delete(vmDir, true);
             File.WriteAllLines(configFile, new[] { "Launch VM|" + iso + "|64|1|2" });
             Environment.SetEnvironmentVariable("QEMU_PATH", Path.Combine(qemuDir, "qemu-system-x86_64.exe"));
             Environment.SetEnvironmentVariable("QEMU_DOWNLOAD_URL", new Uri(Path.Combine(baseDir, "qemu-setup.exe")).AbsoluteUri);
