@@ -94,6 +94,7 @@ namespace QLabLauncher
 
             string name = ShowInputDialog("Enter VM Name:");
             if (string.IsNullOrWhiteSpace(name)) { MessageBox.Show("VM Name required!"); return; }
+            if (name.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 || name.Contains("|")) { MessageBox.Show("Invalid characters in VM Name!"); return; }
 
             VMSettings vm = new VMSettings
             {
@@ -119,7 +120,9 @@ namespace QLabLauncher
 
             if (!File.Exists(qemuPath))
             {
-                DownloadQEMU();
+                try { DownloadQEMU(); }
+                catch (Exception ex) { lblStatus.Text = "QEMU install failed: " + ex.Message; return; }
+                if (!File.Exists(qemuPath)) { lblStatus.Text = "QEMU not found at " + qemuPath; return; }
             }
 
             string vmDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, vm.Name);
@@ -138,6 +141,7 @@ namespace QLabLauncher
                 qemuImg.StartInfo.UseShellExecute = false;
                 qemuImg.Start();
                 qemuImg.WaitForExit();
+                qemuImg.Dispose();
             }
 
             lblStatus.Text = "Launching VM...";
@@ -148,6 +152,7 @@ namespace QLabLauncher
             proc.StartInfo.Arguments = $"-m {vm.RAM} -smp {vm.CPU} -cdrom \"{vm.ISO}\" -hda \"{diskFile}\" -boot d";
             proc.StartInfo.UseShellExecute = true;
             proc.Start();
+            proc.Dispose();
 
             lblStatus.Text = "VM Launched!";
         }
@@ -173,6 +178,7 @@ namespace QLabLauncher
             installer.StartInfo.Arguments = "/S"; // silent install
             installer.Start();
             installer.WaitForExit();
+            installer.Dispose();
 
             lblStatus.Text = "QEMU installed!";
             Application.DoEvents();
@@ -225,7 +231,7 @@ namespace QLabLauncher
             Button btnOK = new Button { Text = "OK", Left = 150, Width = 100, Top = 50, DialogResult = DialogResult.OK };
             inputForm.Controls.Add(txt); inputForm.Controls.Add(btnOK);
             inputForm.AcceptButton = btnOK;
-            return inputForm.ShowDialog() == DialogResult.OK ? txt.Text : "";
+            using (inputForm) return inputForm.ShowDialog() == DialogResult.OK ? txt.Text : "";
         }
     }
 }

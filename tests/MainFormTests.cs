@@ -142,38 +142,49 @@ namespace QLabLauncher.Tests
             Assert.Fail("QEMU did not start");
         }
 
+        // Launches the only listed VM in a new window with these settings and returns the status it ends on.
+        private static string Launch(string qemuPath, string downloadURL)
+        {
+            Environment.SetEnvironmentVariable("QEMU_PATH", qemuPath);
+            Environment.SetEnvironmentVariable("QEMU_DOWNLOAD_URL", downloadURL);
+            MainForm form = new MainForm();
+            Get<ListBox>(form, "lbVMs").SelectedIndex = 0;
+            Click(form, "BtnLaunchVM_Click");
+            return Get<Label>(form, "lblStatus").Text;
+        }
+
         [Fact]
         public void LaunchVMInstallsQEMUCreatesTheDiskOnceAndStartsTheVM()
         {
             string qemuDir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            string qemuPath = Path.Combine(qemuDir, "qemu-system-x86_64.exe");
+            string setup = new Uri(Path.Combine(baseDir, "qemu-setup.exe")).AbsoluteUri;
+            string missing = new Uri(Path.Combine(qemuDir, "missing.exe")).AbsoluteUri;
             string iso = NewISO();
             string vmDir = Path.Combine(baseDir, "Launch VM");
             string diskFile = Path.Combine(vmDir, "disk.qcow2");
             string arguments = "-m 64 -smp 1 -cdrom " + iso + " -hda " + diskFile + " -boot d";
             if (Directory.Exists(vmDir)) Directory.Delete(vmDir, true);
             File.WriteAllLines(configFile, new[] { "Launch VM|" + iso + "|64|1|2" });
-            Environment.SetEnvironmentVariable("QEMU_PATH", Path.Combine(qemuDir, "qemu-system-x86_64.exe"));
-            Environment.SetEnvironmentVariable("QEMU_DOWNLOAD_URL", new Uri(Path.Combine(baseDir, "qemu-setup.exe")).AbsoluteUri);
 
             MainForm form = new MainForm();
             Click(form, "BtnLaunchVM_Click");
             Assert.Equal("", Get<Label>(form, "lblStatus").Text);
 
-            Get<ListBox>(form, "lbVMs").SelectedIndex = 0;
-            Click(form, "BtnLaunchVM_Click");
-            Assert.True(File.Exists(Path.Combine(qemuDir, "qemu-system-x86_64.exe")));
+            Assert.StartsWith("QEMU install failed: ", Launch(qemuPath, missing));
+            string elsewhere = Path.Combine(qemuDir, "elsewhere", "qemu.exe");
+            Assert.Equal("QEMU not found at " + elsewhere, Launch(elsewhere, setup));
+            Assert.False(Directory.Exists(vmDir));
+
+            Assert.Equal("VM Launched!", Launch(qemuPath, setup));
             Assert.True(File.Exists(Path.Combine(qemuDir, "qemu-img.exe")));
             byte[] header = File.ReadAllBytes(diskFile).Take(32).ToArray();
             Assert.Equal(new byte[] { (byte)'Q', (byte)'F', (byte)'I', 0xfb }, header.Take(4));
             Assert.Equal(2L << 30, header.Skip(24).Aggregate(0L, (size, b) => size << 8 | b));
-            Assert.Equal("VM Launched!", Get<Label>(form, "lblStatus").Text);
             EndQemu(arguments, diskFile);
 
             DateTime diskWritten = File.GetLastWriteTimeUtc(diskFile);
-            Environment.SetEnvironmentVariable("QEMU_DOWNLOAD_URL", new Uri(Path.Combine(qemuDir, "missing.exe")).AbsoluteUri);
-            form = new MainForm();
-            Get<ListBox>(form, "lbVMs").SelectedIndex = 0;
-            Click(form, "BtnLaunchVM_Click");
+            Assert.Equal("VM Launched!", Launch(qemuPath, missing));
             Assert.Equal(diskWritten, File.GetLastWriteTimeUtc(diskFile));
             EndQemu(arguments, diskFile);
         }
